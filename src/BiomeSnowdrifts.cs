@@ -64,6 +64,15 @@ namespace BiomeGenerator
             typeof(WorldGenerator), "GetBiomeHeight",
             new[] { typeof(Heightmap.Biome), typeof(float), typeof(float), typeof(Color).MakeByRefType(), typeof(bool), typeof(bool) });
 
+        /// <summary>The world generator's own Deep North snow at a point, 0..1.</summary>
+        static float GetWorldgenSnowDepth(float x, float z)
+        {
+            if (WorldGenerator.instance == null || GetBiomeHeightMethod == null) return 0f;
+            object[] args = { Heightmap.Biome.DeepNorth, x, z, Color.clear, false, false };
+            GetBiomeHeightMethod.Invoke(WorldGenerator.instance, args);
+            return Mathf.Clamp01(((Color)args[3]).a);
+        }
+
         public static void Setup()
         {
         }
@@ -90,7 +99,7 @@ namespace BiomeGenerator
         // ---------- PART 2: groundcover ----------
         // Spawned for the first active, settled Deep North dome; cleared when it goes away.
 
-        static void UpdateGroundcover()
+        internal static void UpdateGroundcover()
         {
             if (Time.time < s_nextGcCheck) return;
             s_nextGcCheck = Time.time + 0.5f;

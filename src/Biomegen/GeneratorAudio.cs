@@ -1,6 +1,5 @@
 using Jotunn.Managers;
 using UnityEngine;
-using UnityEngine.Audio;
 
 namespace BiomeGenerator;
 

@@ -97,7 +97,7 @@ internal sealed class DomeLocationArchive {
     return result;
   }
 
-  private static byte[] Pack(byte[] raw) {
+  internal static byte[] Pack(byte[] raw) {
     using MemoryStream compressed = new();
     using (DeflateStream stream = new(compressed, CompressionLevel.Fastest, leaveOpen: true)) {
       stream.Write(raw, 0, raw.Length);
@@ -111,7 +111,7 @@ internal sealed class DomeLocationArchive {
     return output.ToArray();
   }
 
-  private static byte[] Unpack(byte[] data) {
+  internal static byte[] Unpack(byte[] data) {
     using MemoryStream packed = new(data, false);
     using BinaryReader reader = new(packed);
     if (reader.ReadInt32() != 0x42474C31) {

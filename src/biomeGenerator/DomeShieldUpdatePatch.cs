@@ -23,3 +23,9 @@ internal static class DomeShieldUpdatePatch
         DomeShieldControl.Updating = __state;
     }
 }
+
+/// The generator whose UpdateShield runs while its dome is switched off, so GetFuel answers 0.
+internal static class DomeShieldControl
+{
+    internal static ShieldGenerator Updating;
+}

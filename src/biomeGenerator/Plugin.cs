@@ -73,6 +73,7 @@ namespace BiomeGenerator
             DomeLocationPresentation.Update();
             DomePerformance.Generation(generationStart);
             NativeDeepNorthSnow.Update();
+            BiomeSnowdrifts.UpdateGroundcover();
             long weatherStart = System.Diagnostics.Stopwatch.GetTimestamp();
             DomeWeather.Update();
             DomePerformance.Weather(weatherStart);
