@@ -255,8 +255,8 @@ internal static class DomeWeather
 				system.Stop(false, ParticleSystemStopBehavior.StopEmittingAndClear);
 				if (!CanRender(system))
 				{
-					var emission = system.emission;
-					emission.enabled = false;
+					var stopped = system.emission;
+					stopped.enabled = false;
 					var clonedMain = system.main;
 					clonedMain.playOnAwake = false;
 					if (system.GetComponent<ParticleSystemRenderer>() is ParticleSystemRenderer inactive)

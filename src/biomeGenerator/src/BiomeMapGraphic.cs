@@ -188,7 +188,7 @@ namespace BiomeGenerator
 
         /// <summary>Band colour for the replacement biome;
         /// neutral grey when unmapped.</summary>
-        private static Color TintFor(Heightmap.Biome biome)
+        internal static Color TintFor(Heightmap.Biome biome)
         {
             Color tinted;
             return s_biomeTints.TryGetValue(biome, out tinted) ? tinted : new Color(0.6f, 0.6f, 0.6f);
