@@ -94,7 +94,7 @@ namespace BiomeGenerator
         internal static void Apply(Heightmap hm)
         {
             if (hm == null || hm.IsDistantLod || !BiomeSnowdrifts.Enabled ||
-                !ShieldGeneratorBiomeChanger.AnyDomeOnHeightmap(hm, Heightmap.Biome.DeepNorth)) return;
+                !ShieldGeneratorBiomeChanger.AnyDomeOnHeightmap(hm, Heightmap.Biome.Mountain)) return;
             TerrainComp tc = TerrainComp.FindTerrainCompiler(hm.transform.position);
             if (tc == null) return;
 

@@ -13,7 +13,6 @@ namespace BepInEx
     {
         protected ManualLogSource Logger { get; }
         public ConfigFile Config { get; }
-        public PluginInfo Info { get; }
 
         protected BaseUnityPlugin()
         {
@@ -23,10 +22,10 @@ namespace BepInEx
             Logger = new ManualLogSource(metadata.Name);
             Config = new ConfigFile();
             // The loader lists a plug-in as soon as it creates it, keyed by its GUID.
-            Info = new PluginInfo { Metadata = metadata, Instance = this, Location = GetType().Assembly.Location };
-            Chainloader.PluginInfos[metadata.GUID] = Info;
+            PluginInfo info = new PluginInfo { Metadata = metadata, Instance = this, Location = GetType().Assembly.Location };
+            Chainloader.PluginInfos[metadata.GUID] = info;
             if (Paths.PluginPath == null)
-                Paths.PluginPath = Path.GetDirectoryName(Info.Location);
+                Paths.PluginPath = Path.GetDirectoryName(info.Location);
         }
     }
 

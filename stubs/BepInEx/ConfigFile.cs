@@ -12,7 +12,7 @@ namespace BepInEx.Configuration
         {
             if (m_entries.TryGetValue((section, key), out object existing))
                 return (ConfigEntry<T>)existing;
-            ConfigEntry<T> entry = new ConfigEntry<T>(section, key, defaultValue, description);
+            ConfigEntry<T> entry = new ConfigEntry<T>(defaultValue, description);
             m_entries[(section, key)] = entry;
             return entry;
         }
@@ -20,16 +20,12 @@ namespace BepInEx.Configuration
 
     public class ConfigEntry<T>
     {
-        public string Section { get; }
-        public string Key { get; }
         public string Description { get; }
         public T DefaultValue { get; }
         public T Value { get; set; }
 
-        internal ConfigEntry(string section, string key, T defaultValue, string description)
+        internal ConfigEntry(T defaultValue, string description)
         {
-            Section = section;
-            Key = key;
             Description = description;
             DefaultValue = defaultValue;
             Value = defaultValue;
