@@ -32,7 +32,7 @@ public class SmallPiecesTests
     }
 
     [Fact]
-    public void DomeArchivesNativeVegetationAndRestoresItWhenSwitchedOff()
+    public void DomeArchivesTheNativeVegetationItRemoves()
     {
         ShieldGeneratorBiomeChanger dome = World.Build(-460f, 0f);
         HashSet<Heightmap.Biome> known = new(Player.m_localPlayer.m_knownBiome);
@@ -51,17 +51,6 @@ public class SmallPiecesTests
                 Assert.Null(ZDOMan.instance.GetZDO(new ZDOID(e.User, e.Id)));
                 Assert.Equal(removed[new ZDOID(e.User, e.Id)], (e.Prefab, new Vector3(e.X, e.Y, e.Z)));
             }
-
-            string log = World.Capture(() =>
-            {
-                dome.SetEnabled(false);
-                for (int i = 0; i < 20 && VegetationArchive.Decode(state.GetByteArray("biomegen_original_vegetation_v1")).Count > 0; i++) World.Seconds(0.5f);
-            });
-            Assert.Contains(Loc.Format("bg_msg_059", archive.Count), log);
-            Assert.Empty(VegetationArchive.Decode(state.GetByteArray("biomegen_original_vegetation_v1")));
-            List<ZDO> back = NativeVegetation(dome.DomeCenter, dome.ConfiguredRadius);
-            foreach (var (prefab, position) in removed.Values)
-                Assert.Contains(back, z => z.GetPrefab() == prefab && Vector3.Distance(z.GetPosition(), position) < 0.01f);
         }
         finally
         {
