@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using HarmonyLib;
 using UnityEngine;
 using Random = System.Random;
 
@@ -17,9 +16,6 @@ internal static class DomeLandscape
 
     private static readonly Dictionary<ShieldGeneratorBiomeChanger, Job> Jobs = new();
     private static readonly Dictionary<int, Bounds> PrefabBounds = new();
-    private static readonly Func<ZNetScene, ZDO, GameObject> CreateObject =
-        AccessTools.MethodDelegate<Func<ZNetScene, ZDO, GameObject>>(AccessTools
-            .Method(typeof(ZNetScene), nameof(ZNetScene.CreateObject)));
 
     internal static bool IsRunning(ShieldGeneratorBiomeChanger dome) => Jobs.ContainsKey(dome);
 
@@ -207,7 +203,7 @@ internal static class DomeLandscape
                 }
                 job.Count++;
                 if (ZoneSystem.instance.IsZoneLoaded(point))
-                    CreateObject(ZNetScene.instance, zdo);
+                    DomeOriginalVegetation.CreateObject(ZNetScene.instance, zdo);
             }
         }
     }

@@ -14,7 +14,7 @@ internal static class DomeOriginalVegetation
     private static long Session;
     private static readonly Collider[] Obstacles = new Collider[32];
     private static readonly int PieceMask = LayerMask.GetMask("piece", "piece_nonsolid");
-    private static readonly System.Func<ZNetScene, ZDO, GameObject> CreateObject =
+    internal static readonly System.Func<ZNetScene, ZDO, GameObject> CreateObject =
         AccessTools.MethodDelegate<System.Func<ZNetScene, ZDO, GameObject>>(AccessTools
             .Method(typeof(ZNetScene), nameof(ZNetScene.CreateObject)));
 
