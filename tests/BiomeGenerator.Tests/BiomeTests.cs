@@ -10,7 +10,6 @@ public class BiomeTests
     public void ActiveDomesGiveTheNearestDomesBiomeAndBlendTheGroundColourAtTheEdge()
     {
         World.Start();
-        var known = new HashSet<Heightmap.Biome>(Player.m_localPlayer.m_knownBiome);
         ShieldGeneratorBiomeChanger east = World.Build(20f, -400f), west = World.Build(-20f, -400f);
         try
         {
@@ -40,7 +39,6 @@ public class BiomeTests
         {
             World.Remove(west);
             World.Remove(east);
-            Player.m_localPlayer.m_knownBiome = known;
         }
     }
 
@@ -48,7 +46,6 @@ public class BiomeTests
     public void DomesHaveNoLavaAndAshlandsDomesRaiseTheGround()
     {
         World.Start();
-        var known = new HashSet<Heightmap.Biome>(Player.m_localPlayer.m_knownBiome);
         ShieldGeneratorBiomeChanger dome = World.Build(-400f, -1200f);
         try
         {
@@ -64,7 +61,6 @@ public class BiomeTests
         finally
         {
             World.Remove(dome);
-            Player.m_localPlayer.m_knownBiome = known;
         }
     }
 

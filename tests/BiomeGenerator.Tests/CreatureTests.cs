@@ -14,7 +14,6 @@ public class CreatureTests
         // Creatures that earlier domes here left behind fill the game's quota (2 a kind a zone) and sit where this dome grows.
         foreach (Character c in Character.GetAllCharacters().Where(c => !c.IsPlayer() && Mathf.Abs(c.transform.position.x) < 100f && Mathf.Abs(c.transform.position.z + 400f) < 100f).ToList())
             ZNetScene.instance.Destroy(c.gameObject);
-        var known = new HashSet<Heightmap.Biome>(Player.m_localPlayer.m_knownBiome);
         var before = new HashSet<Character>(Character.GetAllCharacters());
         GameObject boar = ZNetScene.instance.GetPrefab("Boar");
         ShieldGeneratorBiomeChanger dome = World.Build(0f, -400f);
@@ -56,7 +55,6 @@ public class CreatureTests
             Object.Destroy(area);
             foreach (Character c in Character.GetAllCharacters().Where(c => !before.Contains(c)).ToList()) ZNetScene.instance.Destroy(c.gameObject);
             World.Remove(dome);
-            Player.m_localPlayer.m_knownBiome = known;
         }
     }
 

@@ -46,25 +46,15 @@ public class LandscapeTests
         zdos.Select(z => z.GetPrefab() + "@" + Mathf.Round(z.GetPosition().x * 10f) + "," + Mathf.Round(z.GetPosition().z * 10f))
             .OrderBy(s => s).ToList();
 
-    /// <summary>Starts the world and tells the biomes the player knows, for Finish to restore.</summary>
-    internal static HashSet<Heightmap.Biome> Known()
-    {
-        World.Start();
-        return new HashSet<Heightmap.Biome>(Player.m_localPlayer.m_knownBiome);
-    }
-
-    internal static void Finish(ShieldGeneratorBiomeChanger dome, HashSet<Heightmap.Biome> known)
+    internal static void Finish(ShieldGeneratorBiomeChanger dome)
     {
         World.Remove(dome);
         World.Seconds(1.5f); // the originals come back
-        Player.m_localPlayer.m_knownBiome.Clear();
-        Player.m_localPlayer.m_knownBiome.UnionWith(known);
     }
 
     [Fact]
     public void SwitchedOnDomeReplacesTheOldVegetationInsideItsRadiusAndKeepsTouchedObjects()
     {
-        HashSet<Heightmap.Biome> known = Known();
         ShieldGeneratorBiomeChanger dome = World.Build(360f, 40f);
         ZDO touched = Native(dome)[0];
         touched.Set(ZDOVars.s_creator, 42L);
@@ -88,14 +78,13 @@ public class LandscapeTests
         finally
         {
             touched.Set(ZDOVars.s_creator, 0L);
-            Finish(dome, known);
+            Finish(dome);
         }
     }
 
     [Fact]
     public void SwitchingOffBringsBackTheOriginalsAndTheSameRevisionTheSameLayout()
     {
-        HashSet<Heightmap.Biome> known = Known();
         ShieldGeneratorBiomeChanger dome = World.Build(360f, 40f);
         try
         {
@@ -120,14 +109,13 @@ public class LandscapeTests
         }
         finally
         {
-            Finish(dome, known);
+            Finish(dome);
         }
     }
 
     [Fact]
     public void DomeWithNothingArchivedRegrowsNativeVegetationWhenSwitchedOff()
     {
-        HashSet<Heightmap.Biome> known = Known();
         ShieldGeneratorBiomeChanger dome = World.Build(430f, 50f);
         try
         {
@@ -155,7 +143,7 @@ public class LandscapeTests
         }
         finally
         {
-            Finish(dome, known);
+            Finish(dome);
         }
     }
 }

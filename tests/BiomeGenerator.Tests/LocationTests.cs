@@ -31,7 +31,6 @@ public class LocationTests
     [Fact]
     public void DomeGetsItsBiomesLocationWithoutProgressionObjectsUntilItsBiomeChangesOrItIsSwitchedOff()
     {
-        HashSet<Heightmap.Biome> known = LandscapeTests.Known();
         ShieldGeneratorBiomeChanger dome = World.Build(400f, 70f);
         try
         {
@@ -52,14 +51,14 @@ public class LocationTests
         }
         finally
         {
-            LandscapeTests.Finish(dome, known);
+            LandscapeTests.Finish(dome);
         }
     }
 
     [Fact]
     public void SmallDomesUniqueOrDeniedLocationsAndTheSettingOffPlaceNone()
     {
-        HashSet<Heightmap.Biome> known = LandscapeTests.Known();
+        World.Start();
         List<ZoneSystem.ZoneLocation> locations = ZoneSystem.instance.m_locations;
         List<ZoneSystem.ZoneLocation> saved = new(locations);
         bool enabled = DomeLocations.Enabled.Value;
@@ -101,7 +100,7 @@ public class LocationTests
             locations.AddRange(saved);
             DomeLocations.Enabled.Value = enabled;
             prefabs.ForEach(p => Object.Destroy(p));
-            LandscapeTests.Finish(dome, known);
+            LandscapeTests.Finish(dome);
         }
     }
 }

@@ -15,7 +15,6 @@ public class MapTests
     public void ActiveAndInactiveDomesAreDrawnOnBothMapsInTheirBiomesTint()
     {
         World.Start();
-        var known = new HashSet<Heightmap.Biome>(Player.m_localPlayer.m_knownBiome);
         ShieldGeneratorBiomeChanger on = World.Build(-80f, -400f), off = World.Build(80f, -400f);
         try
         {
@@ -39,7 +38,6 @@ public class MapTests
             Minimap.instance.SetMapMode(Minimap.MapMode.Small);
             World.Remove(off);
             World.Remove(on);
-            Player.m_localPlayer.m_knownBiome = known;
         }
     }
 

@@ -25,17 +25,10 @@ public class SmallPiecesTests
         }).ToList();
     }
 
-    private static void Restore(HashSet<Heightmap.Biome> known)
-    {
-        Player.m_localPlayer.m_knownBiome.Clear();
-        Player.m_localPlayer.m_knownBiome.UnionWith(known);
-    }
-
     [Fact]
     public void DomeArchivesTheNativeVegetationItRemoves()
     {
         ShieldGeneratorBiomeChanger dome = World.Build(-460f, 0f);
-        HashSet<Heightmap.Biome> known = new(Player.m_localPlayer.m_knownBiome);
         try
         {
             ZDO state = dome.GetComponent<ZNetView>().GetZDO();
@@ -55,7 +48,6 @@ public class SmallPiecesTests
         finally
         {
             World.Remove(dome);
-            Restore(known);
         }
 
         // A corrupt archive (unknown version, negative count) is refused with its text.
@@ -71,7 +63,6 @@ public class SmallPiecesTests
     public void ShieldCollapsesWhenOffAndKeepsFullFuelWhenOn()
     {
         ShieldGeneratorBiomeChanger dome = World.Build(-370f, -52f);
-        HashSet<Heightmap.Biome> known = new(Player.m_localPlayer.m_knownBiome);
         ShieldGenerator shield = dome.GetComponent<ShieldGenerator>();
         Traverse traverse = Traverse.Create(shield);
         float Fuel() => traverse.Method("GetFuel").GetValue<float>();
@@ -93,7 +84,6 @@ public class SmallPiecesTests
         finally
         {
             World.Remove(dome);
-            Restore(known);
         }
     }
 
@@ -103,7 +93,6 @@ public class SmallPiecesTests
         World.Start();
         Assert.DoesNotContain(ShieldGeneratorBiomeChanger.All, d => d && d.DomeActive && d.SelectedBiome == Heightmap.Biome.DeepNorth);
         ShieldGeneratorBiomeChanger dome = World.Build(-370f, 52f);
-        HashSet<Heightmap.Biome> known = new(Player.m_localPlayer.m_knownBiome);
         try
         {
             Assert.Contains(Head("bg_msg_014"), World.Capture(() => World.Activate(dome, Heightmap.Biome.DeepNorth)));
@@ -112,7 +101,6 @@ public class SmallPiecesTests
         finally
         {
             World.Remove(dome);
-            Restore(known);
         }
     }
 }
