@@ -33,7 +33,8 @@ public class BiomeEnvSetup
 
 /// <summary>
 /// Picks the environment at the local player: the override if any, else a weighted pick from the biome's
-/// environments, drawn anew every m_environmentDuration seconds; the current environment's particle systems emit.
+/// environments, drawn anew every m_environmentDuration seconds; the current environment's particle systems emit
+/// and its environment object is active.
 /// </summary>
 public class EnvMan : MonoBehaviour
 {
@@ -98,7 +99,9 @@ public class EnvMan : MonoBehaviour
         if (m_currentPSystems != null) SetParticleArrayEnabled(m_currentPSystems, false);
         m_currentEnv = env;
         m_currentPSystems = env.m_psystems;
+        if (m_currentEnvObject != null) m_currentEnvObject.SetActive(false);
         m_currentEnvObject = env.m_envObject;
+        if (m_currentEnvObject != null) m_currentEnvObject.SetActive(true);
         if (m_currentPSystems != null) SetParticleArrayEnabled(m_currentPSystems, true);
     }
 
@@ -272,9 +275,17 @@ public class ClutterSystem : MonoBehaviour
     }
 }
 
-/// <summary>Mistlands mist particles.</summary>
+/// <summary>
+/// Mistlands mist: each frame emits mist particles from its particle system at random points around the local
+/// player that lie in a Mister volume and in no demister.
+/// </summary>
 public class ParticleMist : MonoBehaviour
 {
+    public float m_radius = 30f;
+    public float m_height = 10f;
+    public int m_emitPerFrame = 2;
+    private readonly System.Random m_random = new System.Random(1);
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool IsInsideOtherDemister(Vector3 p, float radius) => false;
 
@@ -284,13 +295,24 @@ public class ParticleMist : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Update()
     {
+        ParticleSystem system = GetComponent<ParticleSystem>();
+        if (system == null || Player.m_localPlayer == null) return;
+        for (int i = 0; i < m_emitPerFrame; i++)
+        {
+            float angle = (float)m_random.NextDouble() * Mathf.PI * 2f, distance = Mathf.Sqrt((float)m_random.NextDouble()) * m_radius;
+            Vector3 p = Player.m_localPlayer.transform.position + new Vector3(Mathf.Cos(angle) * distance, (float)m_random.NextDouble() * m_height, Mathf.Sin(angle) * distance);
+            float size = system.main.startSize.constant;
+            if (Mister.InsideMister(p) && !InsideDemister(p) && !IsInsideOtherDemister(p, size / 2f)) system.Emit(new ParticleSystem.EmitParams { position = p }, 1);
+        }
     }
 }
 
-/// <summary>Ground mist emitter.</summary>
+/// <summary>Ground mist: every m_interval seconds emits a particle from its particle system at a random ground point within m_radius.</summary>
 public class MistEmitter : MonoBehaviour
 {
     public float m_radius = 10f;
+    public float m_interval = 0.1f;
+    private float m_time;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool GetRandomPoint(Vector3 center, float radius, out Vector3 p)
@@ -303,17 +325,35 @@ public class MistEmitter : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()
     {
+        m_time += Time.deltaTime;
+        if (m_time < m_interval) return;
+        m_time = 0f;
+        ParticleSystem system = GetComponent<ParticleSystem>();
+        if (system != null && GetRandomPoint(transform.position, m_radius, out Vector3 p)) system.Emit(new ParticleSystem.EmitParams { position = p }, 1);
     }
 }
 
+/// <summary>A mist volume: mist stands within m_radius of it, up to m_height above it.</summary>
 public class Mister : MonoBehaviour
 {
     private static readonly List<Mister> s_instances = new List<Mister>();
+    public float m_radius = 46f;
+    public float m_height = 300f;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnEnable() => s_instances.Add(this);
 
     public void OnDisable() => s_instances.Remove(this);
+
+    public static bool InsideMister(Vector3 p)
+    {
+        foreach (Mister mister in s_instances)
+        {
+            Vector3 d = p - mister.transform.position;
+            if (d.x * d.x + d.z * d.z < mister.m_radius * mister.m_radius && d.y < mister.m_height) return true;
+        }
+        return false;
+    }
 }
 
 /// <summary>The map: a large and a small map image; M switches between them.</summary>

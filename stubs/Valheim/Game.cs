@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
+using UnityEngine.Rendering;
 using UnityEngine.UI;
 
 /// <summary>
@@ -28,8 +29,12 @@ public class Game : MonoBehaviour
     public static void StartWorld(int seed = 1337)
     {
         if (instance != null) return;
-        foreach (string shader in new[] { "Custom/Heightmap", "Custom/Piece", "Custom/Vegetation", "Custom/StaticRock", "Custom/Creature", "Custom/ShieldDome", "Custom/Particle", "Custom/Clutter" })
+        foreach (string shader in new[] { "Custom/Heightmap", "Custom/Creature", "Custom/ShieldDome", "Custom/Particle", "Custom/Clutter", "Custom/HeatDistortion" })
             Shader.Register(shader);
+        // The snow properties of the shaders of pieces, vegetation and rocks.
+        Shader.Register("Custom/Piece").AddProperty("_AddSnow", ShaderPropertyType.Int).AddProperty("_SnowLevel", ShaderPropertyType.Float);
+        foreach (string shader in new[] { "Custom/Vegetation", "Custom/StaticRock" })
+            Shader.Register(shader).AddProperty("_AddSnow", ShaderPropertyType.Int).AddProperty("_SnowCover", ShaderPropertyType.Float);
         new WorldGenerator(seed);
         s_prefabRoot = new GameObject("_GamePrefabs");
         s_prefabRoot.MarkAsPrefabAsset();
@@ -58,6 +63,12 @@ public class Game : MonoBehaviour
         minimap.m_mapImageLarge = MapImage(map, "map_large", 1024f);
         minimap.m_mapImageSmall = MapImage(map, "map_small", 256f);
         map.SetActive(true);
+
+        GameObject particleMist = new GameObject("ParticleMist");
+        s_roots.Add(particleMist);
+        ParticleSystem.MainModule mistMain = Particles(particleMist).main;
+        mistMain.startLifetime = 15f;
+        particleMist.AddComponent<ParticleMist>();
 
         GameObject camera = new GameObject("Main Camera");
         s_roots.Add(camera);
@@ -212,9 +223,15 @@ public class Game : MonoBehaviour
         vegvisir.AddComponent<Vegvisir>();
         Model(vegvisir, "model", Vector3.up, new Vector3(1f, 2f, 0.3f), "Custom/StaticRock", "static_solid");
         prefabs.Add(vegvisir);
+        GameObject mist = Prefab("Mistlands_mist");
+        mist.AddComponent<Mister>();
+        mist.AddComponent<MistEmitter>().m_radius = 40f;
+        Particles(mist);
+        zoneSystem.m_mistPrefab = mist;
         foreach (var (name, biome) in new[] {
                      ("Ruin1", Heightmap.Biome.Meadows | Heightmap.Biome.BlackForest | Heightmap.Biome.Plains | Heightmap.Biome.Swamp),
-                     ("StoneTowerRuins04", Heightmap.Biome.Mountain | Heightmap.Biome.DeepNorth | Heightmap.Biome.Mistlands | Heightmap.Biome.AshLands) })
+                     ("StoneTowerRuins04", Heightmap.Biome.Mountain | Heightmap.Biome.DeepNorth | Heightmap.Biome.AshLands),
+                     ("Mistlands_Excavation1", Heightmap.Biome.Mistlands) })
         {
             GameObject location = Prefab(name);
             Location definition = location.AddComponent<Location>();
@@ -224,6 +241,7 @@ public class Game : MonoBehaviour
             GameObject stone = Instantiate(vegvisir, location.transform);
             stone.name = vegvisir.name;
             stone.transform.localPosition = new Vector3(0f, 0f, -2f);
+            if (biome == Heightmap.Biome.Mistlands) Instantiate(mist, location.transform).name = mist.name;
             zoneSystem.m_locations.Add(new ZoneSystem.ZoneLocation
             {
                 m_prefabName = name, m_prefab = new SoftReferenceableAssets.SoftReference<GameObject>(location), m_biome = biome,
@@ -326,7 +344,12 @@ public class Game : MonoBehaviour
     private static Material Material(string shader, string name)
     {
         if (!s_materials.TryGetValue(name, out Material material))
+        {
             s_materials[name] = material = new Material(Shader.Find(shader)) { name = name };
+            if (material.HasProperty("_AddSnow")) material.SetInteger("_AddSnow", 1);
+            if (material.HasProperty("_SnowLevel")) material.SetFloat("_SnowLevel", 0.5f);
+            if (material.HasProperty("_SnowCover")) material.SetFloat("_SnowCover", 0.6f);
+        }
         return material;
     }
 
@@ -347,10 +370,14 @@ public class Game : MonoBehaviour
 
     private static void BuildEnvironments(EnvMan envMan)
     {
-        EnvSetup clear = new EnvSetup { m_name = "Clear" };
-        EnvSetup rain = new EnvSetup { m_name = "Rain", m_psystems = new[] { Precipitation(envMan, "Rain") } };
-        EnvSetup snow = new EnvSetup { m_name = "Snow", m_psystems = new[] { Precipitation(envMan, "Snow") } };
-        envMan.m_environments.AddRange(new[] { clear, rain, snow });
+        AudioClip Loop(string name) => new AudioClip { name = name };
+        GameObject rainfall = Precipitation(envMan, "Rain");
+        EnvSetup clear = new EnvSetup { m_name = "Clear", m_ambientLoop = Loop("Wind_Loop"), m_ambientVol = 0.2f };
+        EnvSetup rain = new EnvSetup { m_name = "Rain", m_psystems = new[] { rainfall }, m_ambientLoop = Loop("Rain_Loop"), m_ambientVol = 0.5f };
+        EnvSetup thunder = new EnvSetup { m_name = "ThunderStorm", m_psystems = new[] { rainfall }, m_ambientLoop = Loop("Thunder_Loop"), m_ambientVol = 0.8f };
+        EnvSetup snow = new EnvSetup { m_name = "Snow", m_psystems = new[] { Precipitation(envMan, "Snow") }, m_ambientLoop = Loop("Blizzard_Loop"), m_ambientVol = 0.6f };
+        EnvSetup ashlands = new EnvSetup { m_name = "Ashlands", m_envObject = AshlandsObject(envMan), m_ambientLoop = Loop("Lava_Loop"), m_ambientVol = 0.4f };
+        envMan.m_environments.AddRange(new[] { clear, rain, thunder, snow, ashlands });
         void Biome(Heightmap.Biome biome, params (EnvSetup Env, float Weight)[] entries)
         {
             BiomeEnvSetup setup = new BiomeEnvSetup { m_name = biome.ToString(), m_biome = biome };
@@ -358,12 +385,12 @@ public class Game : MonoBehaviour
             envMan.m_biomes.Add(setup);
         }
         Biome(Heightmap.Biome.Meadows, (clear, 3f), (rain, 1f));
-        Biome(Heightmap.Biome.BlackForest, (clear, 2f), (rain, 1f));
+        Biome(Heightmap.Biome.BlackForest, (clear, 2f), (rain, 1f), (thunder, 1f));
         Biome(Heightmap.Biome.Swamp, (rain, 1f));
         Biome(Heightmap.Biome.Mountain, (snow, 1f));
-        Biome(Heightmap.Biome.Plains, (clear, 1f));
+        Biome(Heightmap.Biome.Plains, (clear, 2f), (thunder, 1f));
         Biome(Heightmap.Biome.Mistlands, (clear, 1f), (rain, 1f));
-        Biome(Heightmap.Biome.AshLands, (clear, 1f));
+        Biome(Heightmap.Biome.AshLands, (ashlands, 1f));
         Biome(Heightmap.Biome.DeepNorth, (snow, 1f));
         Biome(Heightmap.Biome.Ocean, (clear, 1f), (rain, 1f));
     }
@@ -383,6 +410,31 @@ public class Game : MonoBehaviour
         ParticleSystemRenderer renderer = particles.GetComponent<ParticleSystemRenderer>() ?? particles.AddComponent<ParticleSystemRenderer>();
         renderer.sharedMaterial = Material("Custom/Particle", name.ToLowerInvariant() + "_particles");
         return root;
+    }
+
+    /// <summary>The Ashlands' environment object under EnvMan, inactive until its environment is current: its heat distortion particles.</summary>
+    private static GameObject AshlandsObject(EnvMan envMan)
+    {
+        GameObject root = new GameObject("Ashlands_EnvObject");
+        root.transform.SetParent(envMan.transform, false);
+        root.SetActive(false);
+        GameObject heat = new GameObject("HeatDistortion");
+        heat.transform.SetParent(root.transform, false);
+        heat.AddComponent<ParticleSystem>();
+        ParticleSystemRenderer renderer = heat.GetComponent<ParticleSystemRenderer>() ?? heat.AddComponent<ParticleSystemRenderer>();
+        renderer.sharedMaterial = Material("Custom/HeatDistortion", "heat_distortion");
+        return root;
+    }
+
+    /// <summary>A world-space particle system that emits only what its owner emits.</summary>
+    private static ParticleSystem Particles(GameObject owner)
+    {
+        ParticleSystem system = owner.AddComponent<ParticleSystem>();
+        ParticleSystem.MainModule main = system.main;
+        main.simulationSpace = ParticleSystemSimulationSpace.World;
+        ParticleSystem.EmissionModule emission = system.emission;
+        emission.enabled = false;
+        return system;
     }
 
     private static RawImage MapImage(GameObject map, string name, float size)

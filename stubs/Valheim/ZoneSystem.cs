@@ -79,6 +79,8 @@ public class ZoneSystem : MonoBehaviour
     /// <summary>Zones loaded in each direction from the player's zone.</summary>
     public int m_activeArea = 2;
     public GameObject m_zoneCtrlPrefab;
+    /// <summary>The mist put on each Mistlands zone: a Mister volume and a MistEmitter.</summary>
+    public GameObject m_mistPrefab;
 
     private readonly HashSet<Vector2s> m_loadedZones = new HashSet<Vector2s>();
     private readonly HashSet<Vector2s> m_generatedZones = new HashSet<Vector2s>();
@@ -112,7 +114,7 @@ public class ZoneSystem : MonoBehaviour
             }
     }
 
-    /// <summary>Creates the zone's heightmap, terrain compiler and spawn system; vegetation the first time.</summary>
+    /// <summary>Creates the zone's heightmap, terrain compiler, spawn system and Mistlands mist; vegetation the first time.</summary>
     private void LoadZone(Vector2s zone)
     {
         Vector3 position = GetZonePos(zone);
@@ -125,6 +127,8 @@ public class ZoneSystem : MonoBehaviour
         terrain.AddComponent<MeshRenderer>();
         terrain.AddComponent<Heightmap>().Generate();
         if (m_zoneCtrlPrefab != null) Instantiate(m_zoneCtrlPrefab, position, Quaternion.identity, root.transform);
+        if (m_mistPrefab != null && WorldGenerator.instance.GetBiome(position.x, position.z) == Heightmap.Biome.Mistlands)
+            Instantiate(m_mistPrefab, position, Quaternion.identity, root.transform);
         m_loadedZones.Add(zone);
         if (m_generatedZones.Add(zone))
         {

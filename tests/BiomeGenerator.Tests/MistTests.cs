@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using UnityEngine;
 using Xunit;
 
@@ -5,34 +6,59 @@ namespace BiomeGenerator.Tests;
 
 public class MistTests
 {
-    [Fact]
-    public void MistlandsDomeClearsMistAndGivesEmittersNoPoint()
+    private static readonly ParticleSystem.Particle[] Buffer = new ParticleSystem.Particle[4096];
+
+    /// <summary>The particles of the system that stand within the radius of the center, across the ground.</summary>
+    private static int Within(ParticleSystem system, Vector3 center, float radius)
     {
-        ShieldGeneratorBiomeChanger dome = World.Build(300f, -300f);
-        GameObject mist = new GameObject("test_mist");
-        ParticleSystem particles = mist.AddComponent<ParticleSystem>();
-        ParticleSystem.MainModule main = particles.main;
-        main.simulationSpace = ParticleSystemSimulationSpace.World;
-        particles.Stop();
-        mist.AddComponent<ParticleMist>();
-        MistEmitter emitter = mist.AddComponent<MistEmitter>();
-        Vector3 inside = dome.transform.position + new Vector3(5f, 2f, 5f), outside = inside + new Vector3(60f, 0f, 0f);
+        int count = 0, n = system.GetParticles(Buffer);
+        for (int i = 0; i < n; i++)
+        {
+            Vector3 d = Buffer[i].position - center;
+            if (d.x * d.x + d.z * d.z < radius * radius) count++;
+        }
+        return count;
+    }
+
+    private static MistEmitter LocationEmitter(ShieldGeneratorBiomeChanger dome)
+    {
+        List<ZDO> near = new();
+        ZDOMan.instance.FindSectorObjects(ZoneSystem.GetZone(dome.transform.position), new SimulationDistance(2, 0, true), near);
+        ZDO proxy = near.Find(z => z.GetPrefab() == "LocationProxy".GetStableHashCode() && z.GetLong("biomegen_location_dome") == dome.DomeKey);
+        return ZNetScene.instance.FindInstance(proxy.m_uid).GetComponentInChildren<MistEmitter>(true);
+    }
+
+    [Fact]
+    public void MistlandsDomeClearsTheWorldsMistUntilSwitchedOffAndItsLocationBringsNone()
+    {
+        ShieldGeneratorBiomeChanger dome = World.Build(0f, -400f); // Mistlands ground, zone (0, -6)
+        ParticleSystem mist = GameObject.Find("ParticleMist").GetComponent<ParticleSystem>();
+        ParticleSystem ground = GameObject.Find("Zone (0, -6)").GetComponentInChildren<MistEmitter>().GetComponent<ParticleSystem>();
+        Vector3 center = dome.transform.position;
         try
         {
-            World.Activate(dome, Heightmap.Biome.Mistlands);
-            foreach (Vector3 point in new[] { inside, outside })
-                particles.Emit(new ParticleSystem.EmitParams { position = point, startLifetime = 100f }, 5);
-            World.Frames(5);
-            var left = new ParticleSystem.Particle[10];
-            Assert.Equal(5, particles.GetParticles(left));
-            Assert.All(left[..5], p => Assert.Equal(outside, p.position));
-            Assert.False(emitter.GetRandomPoint(inside, 2f, out _));
-            Assert.True(emitter.GetRandomPoint(outside, 2f, out _));
+            World.Seconds(3f);
+            Assert.True(Within(mist, center, 20f) > 0);
+            LandscapeTests.Grow(dome, Heightmap.Biome.Mistlands);
+            float radius = dome.DomeRadius;
+            World.Stand(center.x + radius - 8f, center.z);
+            World.Seconds(6f);
+            Assert.Equal(0, Within(mist, center, radius - 3f));
+            Assert.True(mist.particleCount > 0); // outside the dome the mist stays
+            Assert.Equal(0, Within(ground, center, radius - 0.1f));
+            Assert.True(ground.particleCount > 0);
+            MistEmitter location = LocationEmitter(dome);
+            Assert.False(location.GetComponent<Mister>().enabled);
+            Assert.Equal(0, location.GetComponent<ParticleSystem>().particleCount);
+
+            dome.SetEnabled(false);
+            LandscapeTests.Until(() => !dome.DomeActive);
+            World.Seconds(2f);
+            Assert.True(Within(mist, center, radius - 3f) > 0);
         }
         finally
         {
-            Object.Destroy(mist);
-            World.Remove(dome);
+            LandscapeTests.Finish(dome);
         }
     }
 }

@@ -1,5 +1,4 @@
 using UnityEngine;
-using UnityEngine.Rendering;
 using Xunit;
 
 namespace BiomeGenerator.Tests;
@@ -12,23 +11,21 @@ public class SnowTests
         new TerrainOp.Settings { m_paintType = TerrainModifier.PaintType.Cultivate, m_paintRadius = 3f, m_paintStrength = strength });
 
     [Fact]
-    public void ObjectsInASnowlessDomeGetDryMaterialsAndTheirOwnBack()
+    public void ObjectsInASnowlessDomeOnMountainGroundGetDryMaterialsAndTheirOwnBack()
     {
         ShieldGeneratorBiomeChanger dome = World.Build(-300f, 300f);
         ZDO zdo = ZDOMan.instance.CreateNewZDO(new Vector3(-290f, 35f, 300f), "piece_groundtorch_mist".GetStableHashCode());
         GameObject torch = ZNetScene.instance.CreateObject(zdo);
         Renderer renderer = torch.transform.Find("model").GetComponent<Renderer>();
-        Shader shader = Shader.Register("Test/SnowyPiece").AddProperty("_SnowLevel", ShaderPropertyType.Float);
-        Material own = new Material(shader) { name = "snowy" };
-        own.SetFloat("_SnowLevel", 0.7f);
-        renderer.sharedMaterial = own;
+        Material own = renderer.sharedMaterial;
         try
         {
-            World.Activate(dome, Heightmap.Biome.Plains);
+            World.Activate(dome, Heightmap.Biome.Meadows);
             Material dry = renderer.sharedMaterial;
             Assert.NotSame(own, dry);
+            Assert.Equal(0, dry.GetInteger("_AddSnow"));
             Assert.Equal(0f, dry.GetFloat("_SnowLevel"));
-            Assert.Equal(0.7f, own.GetFloat("_SnowLevel"));
+            Assert.Equal(1, own.GetInteger("_AddSnow"));
             World.Remove(dome);
             World.Seconds(1f);
             Assert.Same(own, renderer.sharedMaterial);
