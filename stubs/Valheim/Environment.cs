@@ -297,12 +297,12 @@ public class ParticleMist : MonoBehaviour
     {
         ParticleSystem system = GetComponent<ParticleSystem>();
         if (system == null || Player.m_localPlayer == null) return;
+        float radius = system.main.startSize.constant / 2f;
         for (int i = 0; i < m_emitPerFrame; i++)
         {
             float angle = (float)m_random.NextDouble() * Mathf.PI * 2f, distance = Mathf.Sqrt((float)m_random.NextDouble()) * m_radius;
             Vector3 p = Player.m_localPlayer.transform.position + new Vector3(Mathf.Cos(angle) * distance, (float)m_random.NextDouble() * m_height, Mathf.Sin(angle) * distance);
-            float size = system.main.startSize.constant;
-            if (Mister.InsideMister(p) && !InsideDemister(p) && !IsInsideOtherDemister(p, size / 2f)) system.Emit(new ParticleSystem.EmitParams { position = p }, 1);
+            if (Mister.InsideMister(p) && !InsideDemister(p) && !IsInsideOtherDemister(p, radius)) system.Emit(new ParticleSystem.EmitParams { position = p }, 1);
         }
     }
 }

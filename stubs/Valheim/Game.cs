@@ -395,34 +395,35 @@ public class Game : MonoBehaviour
         Biome(Heightmap.Biome.Ocean, (clear, 1f), (rain, 1f));
     }
 
-    /// <summary>A looping precipitation particle system under EnvMan, not emitting until its environment is current.</summary>
-    private static GameObject Precipitation(EnvMan envMan, string name)
+    /// <summary>An object under EnvMan with a child of the given name: a looping particle system drawn with the shader.</summary>
+    private static GameObject EnvParticles(EnvMan envMan, string name, string child, string shader)
     {
         GameObject root = new GameObject(name);
         root.transform.SetParent(envMan.transform, false);
-        GameObject particles = new GameObject(name);
+        GameObject particles = new GameObject(child);
         particles.transform.SetParent(root.transform, false);
         ParticleSystem system = particles.AddComponent<ParticleSystem>();
         ParticleSystem.MainModule main = system.main;
         main.loop = true;
-        ParticleSystem.EmissionModule emission = system.emission;
-        emission.enabled = false;
         ParticleSystemRenderer renderer = particles.GetComponent<ParticleSystemRenderer>() ?? particles.AddComponent<ParticleSystemRenderer>();
-        renderer.sharedMaterial = Material("Custom/Particle", name.ToLowerInvariant() + "_particles");
+        renderer.sharedMaterial = Material(shader, child.ToLowerInvariant() + "_particles");
         return root;
     }
 
-    /// <summary>The Ashlands' environment object under EnvMan, inactive until its environment is current: its heat distortion particles.</summary>
+    /// <summary>A looping precipitation particle system under EnvMan, not emitting until its environment is current.</summary>
+    private static GameObject Precipitation(EnvMan envMan, string name)
+    {
+        GameObject root = EnvParticles(envMan, name, name, "Custom/Particle");
+        ParticleSystem.EmissionModule emission = root.GetComponentInChildren<ParticleSystem>(true).emission;
+        emission.enabled = false;
+        return root;
+    }
+
+    /// <summary>The Ashlands' environment object, inactive until its environment is current: its heat distortion particles.</summary>
     private static GameObject AshlandsObject(EnvMan envMan)
     {
-        GameObject root = new GameObject("Ashlands_EnvObject");
-        root.transform.SetParent(envMan.transform, false);
+        GameObject root = EnvParticles(envMan, "Ashlands_EnvObject", "HeatDistortion", "Custom/HeatDistortion");
         root.SetActive(false);
-        GameObject heat = new GameObject("HeatDistortion");
-        heat.transform.SetParent(root.transform, false);
-        heat.AddComponent<ParticleSystem>();
-        ParticleSystemRenderer renderer = heat.GetComponent<ParticleSystemRenderer>() ?? heat.AddComponent<ParticleSystemRenderer>();
-        renderer.sharedMaterial = Material("Custom/HeatDistortion", "heat_distortion");
         return root;
     }
 

@@ -16,7 +16,7 @@ public class LocationTests
         return found;
     }
 
-    private static List<ZDO> Placed(ShieldGeneratorBiomeChanger dome) =>
+    internal static List<ZDO> Placed(ShieldGeneratorBiomeChanger dome) =>
         Near(dome).FindAll(z => z.GetLong("biomegen_location_dome") == dome.DomeKey);
 
     private static int Proxies(ShieldGeneratorBiomeChanger dome, string location) => Placed(dome).Count(z =>

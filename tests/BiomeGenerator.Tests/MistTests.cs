@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using UnityEngine;
 using Xunit;
 
@@ -22,9 +21,7 @@ public class MistTests
 
     private static MistEmitter LocationEmitter(ShieldGeneratorBiomeChanger dome)
     {
-        List<ZDO> near = new();
-        ZDOMan.instance.FindSectorObjects(ZoneSystem.GetZone(dome.transform.position), new SimulationDistance(2, 0, true), near);
-        ZDO proxy = near.Find(z => z.GetPrefab() == "LocationProxy".GetStableHashCode() && z.GetLong("biomegen_location_dome") == dome.DomeKey);
+        ZDO proxy = LocationTests.Placed(dome).Find(z => z.GetPrefab() == "LocationProxy".GetStableHashCode());
         return ZNetScene.instance.FindInstance(proxy.m_uid).GetComponentInChildren<MistEmitter>(true);
     }
 
