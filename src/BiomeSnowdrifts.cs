@@ -46,6 +46,7 @@ namespace BiomeGenerator
         const int MaxCount = 150;
 
         static GameObject s_gcRoot;
+        static Material s_gcMaterial;
         static bool s_gcSpawned;
         static float s_nextGcCheck;
         static int s_gcCount;
@@ -163,7 +164,7 @@ namespace BiomeGenerator
                     + Loc.Format("bg_msg_133", sharedMaterial != null && sharedMaterial.shader != null ? sharedMaterial.shader.name : "—"));
 
                 if (sharedMaterial == null)
-                    sharedMaterial = CreateSnowMaterial();
+                    sharedMaterial = s_gcMaterial != null ? s_gcMaterial : (s_gcMaterial = CreateSnowMaterial());
 
                 Vector3 c = dome.DomeCenter;
                 float r = dome.DomeTargetRadius;

@@ -23,7 +23,7 @@ internal static class DomeLocationPolicy {
   internal static int DungeonBudget(float radius) => radius < 40f ? 0 : 1;
   /// <summary>Swamp domes keep their dungeon budget only for rolls below 0.25.</summary>
   internal static int DungeonBudget(float radius, int biome, double roll) =>
-    biome == 512 && roll >= 0.25 ? 0 : DungeonBudget(radius);
+    biome == (int)Heightmap.Biome.Swamp && roll >= 0.25 ? 0 : DungeonBudget(radius);
 
   /// <summary>Matches names of altars, runestones and other progression objects.</summary>
   internal static bool IsProgressionObject(string name) {

@@ -238,6 +238,9 @@ internal static class DomeLocations {
                 SpawnNative(work, location, point, rotation);
             } catch (Exception ex) {
                 Plugin.Log?.LogError(Loc.Text("bg_msg_053") + site.Name + Loc.Text("bg_msg_054") + ex);
+                work.Data.Sites.Remove(site);
+                work.Reservations.Remove(reservation);
+                Save(work);
                 return false;
             }
             Plugin.Log?.LogInfo(Loc.Format("bg_msg_055", site.Name, point, footprint));
@@ -384,9 +387,8 @@ internal static class DomeLocations {
                 expanded.Expand(1f);
                 if (expanded.Intersects(bounds)) return true;
             }
-            return false;
         }
-        foreach (DomeLocationArchive.Site site in work.Data.Sites) {
+        foreach (DomeLocationArchive.Site site in work.Data.Sites.GetRange(0, work.Data.Sites.Count - work.Reservations.Count)) {
             if (bounds.SqrDistance(new Vector3(site.X, bounds.center.y, site.Z)) < site.Radius * site.Radius) return true;
         }
         return false;

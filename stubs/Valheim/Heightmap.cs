@@ -19,14 +19,14 @@ public class Heightmap : MonoBehaviour, IMonoUpdater
     {
         None = 0,
         Meadows = 1,
-        Mistlands = 2,
+        Swamp = 2,
         Mountain = 4,
         BlackForest = 8,
         Plains = 16,
         AshLands = 32,
         DeepNorth = 64,
         Ocean = 256,
-        Swamp = 512
+        Mistlands = 512
     }
 
     [Flags]

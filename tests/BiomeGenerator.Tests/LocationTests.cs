@@ -69,6 +69,9 @@ public class LocationTests
             dome.SetRadius(19f); // below 20 m the budget is 0
             LandscapeTests.Grow(dome, Heightmap.Biome.Meadows);
             Assert.Empty(Placed(dome));
+            // from 40 m a dome has one dungeon; a swamp dome keeps it only on a roll below 0.25
+            Assert.Equal(0, DomeLocationPolicy.DungeonBudget(50f, (int)Heightmap.Biome.Swamp, 0.5));
+            Assert.Equal(1, DomeLocationPolicy.DungeonBudget(50f, (int)Heightmap.Biome.Mistlands, 0.5));
 
             locations.Clear();
             foreach (var (name, unique) in new[] { ("Runestone_Ruin", false), ("Ruin_Unique", true) })

@@ -358,6 +358,7 @@ namespace BiomeGenerator
                     {
                         zdo.Set(kTag, 0);
                         zdo.Set(kDome, 0L);
+                        zdo.Set("biomegen_nature_dome", 0L);
                     }
                 }
                 else
@@ -446,6 +447,7 @@ namespace BiomeGenerator
                 {
                     zdo.Set(kTag, 0);
                     zdo.Set(kDome, 0L);
+                    zdo.Set("biomegen_nature_dome", 0L);
                 }
                 else
                 {
