@@ -388,7 +388,8 @@ internal static class DomeLocations {
                 if (expanded.Intersects(bounds)) return true;
             }
         }
-        foreach (DomeLocationArchive.Site site in work.Data.Sites.GetRange(0, work.Data.Sites.Count - work.Reservations.Count)) {
+        for (int i = 0; i < work.Data.Sites.Count - work.Reservations.Count; i++) {
+            DomeLocationArchive.Site site = work.Data.Sites[i];
             if (bounds.SqrDistance(new Vector3(site.X, bounds.center.y, site.Z)) < site.Radius * site.Radius) return true;
         }
         return false;
