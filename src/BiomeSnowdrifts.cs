@@ -9,9 +9,9 @@ namespace BiomeGenerator
 {
     /// <summary>
     /// Snow cover for shield-generator domes set to the Deep North biome.
-    /// Part 2: client-side groundcover built from the vanilla snow groundcover mesh,
+    /// Client-side groundcover built from the vanilla snow groundcover mesh,
     /// scattered inside the dome under a root GameObject.
-    /// Part 4: optional persistent drift objects spawned on the server
+    /// Optional persistent drift objects spawned on the server
     /// (disabled unless kSpawnDriftObjects is set).
     /// </summary>
     public static partial class BiomeSnowdrifts
@@ -97,7 +97,7 @@ namespace BiomeGenerator
             }
         }
 
-        // ---------- PART 2: groundcover ----------
+        // ---------- Groundcover ----------
         // Spawned for the first active, settled Deep North dome; cleared when it goes away.
 
         internal static void UpdateGroundcover()
