@@ -36,8 +36,8 @@ namespace BiomeGenerator
                 return false;
             }
 
-            float maxTilt = Mathf.Cos(0.017453292f * spawn.m_maxTilt);
-            float minTilt = Mathf.Cos(0.017453292f * spawn.m_minTilt);
+            float maxTilt = Mathf.Cos(Mathf.Deg2Rad * spawn.m_maxTilt);
+            float minTilt = Mathf.Cos(Mathf.Deg2Rad * spawn.m_minTilt);
             if (normal.y < maxTilt || normal.y > minTilt)
             {
                 return false;

@@ -112,7 +112,7 @@ namespace BiomeGenerator
     {
         private static bool Prefix(Humanoid __instance, ref bool __result)
         {
-            if ((Object)__instance != (Object)Player.m_localPlayer || !BiomeMenuState.BlocksCombat)
+            if (__instance != Player.m_localPlayer || !BiomeMenuState.BlocksCombat)
             {
                 return true;
             }
@@ -128,7 +128,7 @@ namespace BiomeGenerator
         private static bool Prefix(Player __instance, ref float ___m_queuedAttackTimer,
             ref float ___m_queuedSecondAttackTimer)
         {
-            if ((Object)__instance != (Object)Player.m_localPlayer || !BiomeMenuState.BlocksCombat)
+            if (__instance != Player.m_localPlayer || !BiomeMenuState.BlocksCombat)
             {
                 return true;
             }

@@ -37,10 +37,9 @@ namespace BiomeGenerator
             float radius = hmap.m_width * hmap.m_scale * 0.5f;     // half of the hmap XZ span
             Color[] pixels = null;                                  // fetched once, written back once
 
-            var doms = ShieldGeneratorBiomeChanger.All;
-            for (int di = 0; di < doms.Count; di++)
+            for (int di = 0; di < domes.Count; di++)
             {
-                var d = doms[di];
+                var d = domes[di];
                 if (d == null || !d.DomeActive || d.SelectedBiome != Heightmap.Biome.DeepNorth)
                     continue;
                 Vector3 c = d.DomeCenter;

@@ -364,7 +364,7 @@ namespace BiomeGenerator
 
             Vector3 genPos = dome.transform.position;
             float spawnRadius = r - 1.2f; // stay inside the dome edge
-            float counterCos = Mathf.Cos(30f * Mathf.Deg2Rad);
+            float counterCos = Mathf.Cos(MaxSlopeDeg * Mathf.Deg2Rad);
 
             var taken = new List<Vector3>();
             int spawned = 0;

@@ -90,7 +90,7 @@ internal static class DomeLocationBiomeScope {
   private static void Prefix(ZoneSystem.ZoneLocation location, out Heightmap.Biome? __state) {
     __state = null;
     DomeLocationContext context = DomeLocationContext.Current;
-    if (context == null || context.Biome == 0) {
+    if (context == null || context.Biome == Heightmap.Biome.None) {
       return;
     }
     Location target = location.m_prefab.Asset?.GetComponent<Location>();

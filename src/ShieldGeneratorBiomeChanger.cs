@@ -301,7 +301,7 @@ namespace BiomeGenerator
         // The nearest containing dome wins.
         public static bool TryOverrideBiome(Vector3 pos, out Heightmap.Biome biome, out float blend)
         {
-            biome = 0;
+            biome = Heightmap.Biome.None;
             blend = 0f;
             ShieldGeneratorBiomeChanger best = null;
             float bestSqr = float.MaxValue;
