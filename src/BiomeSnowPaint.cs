@@ -30,8 +30,8 @@ namespace BiomeGenerator
             }
             if (!any) return;
 
-            var cornerMask = hmap.GetPaintMask();
-            if (cornerMask == null) return;
+            var paintMask = hmap.GetPaintMask();
+            if (paintMask == null) return;
 
             Vector3 hPos = hmap.transform.position;
             float radius = hmap.m_width * hmap.m_scale * 0.5f;     // half of the hmap XZ span
@@ -49,14 +49,14 @@ namespace BiomeGenerator
                     continue;                                        // dome does not overlap this heightmap
 
                 if (pixels == null)
-                    pixels = cornerMask.GetPixels();
-                PaintDome(hmap, pixels, cornerMask.width, cornerMask.height, c, r);
+                    pixels = paintMask.GetPixels();
+                PaintDome(hmap, pixels, paintMask.width, paintMask.height, c, r);
             }
 
             if (pixels != null)
             {
-                cornerMask.SetPixels(pixels);
-                cornerMask.Apply();
+                paintMask.SetPixels(pixels);
+                paintMask.Apply();
                 if (!s_loggedFirstPaint)
                 {
                     s_loggedFirstPaint = true;

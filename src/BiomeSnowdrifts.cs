@@ -217,13 +217,13 @@ namespace BiomeGenerator
                     if (nearOther) continue;
 
                     // Ground height and slope; skip blocked areas.
-                    Vector3 itinNormal;
-                    Heightmap.Biome bComp;
-                    Heightmap.BiomeArea bAreaComp;
-                    Heightmap itinHmap;
+                    Vector3 normal;
+                    Heightmap.Biome biome;
+                    Heightmap.BiomeArea biomeArea;
+                    Heightmap hmap;
                     ZoneSystem.instance.GetGroundData(
-                        ref pos, out itinNormal, out bComp, out bAreaComp, out itinHmap);
-                    if (itinNormal.y < slopeCos) continue;
+                        ref pos, out normal, out biome, out biomeArea, out hmap);
+                    if (normal.y < slopeCos) continue;
                     if (ZoneSystem.instance.IsBlocked(pos)) continue;
 
                     var playersNow = Player.GetAllPlayers();
@@ -246,8 +246,8 @@ namespace BiomeGenerator
                     }
                     if (closeToPlayer) continue;
 
-                    float w = GetWorldgenSnowDepth(pos.x, pos.z);
-                    float heightMult = Mathf.Lerp(9f, HeightMult, w);
+                    float snowDepth = GetWorldgenSnowDepth(pos.x, pos.z);
+                    float heightMult = Mathf.Lerp(9f, HeightMult, snowDepth);
 
                     float randomScale = UnityEngine.Random.Range(0.8f, 1.6f);
                     float randomRotY = UnityEngine.Random.Range(0f, 360f);
@@ -364,7 +364,7 @@ namespace BiomeGenerator
 
             Vector3 genPos = dome.transform.position;
             float spawnRadius = r - 1.2f; // stay inside the dome edge
-            float counterCos = Mathf.Cos(MaxSlopeDeg * Mathf.Deg2Rad);
+            float slopeCos = Mathf.Cos(MaxSlopeDeg * Mathf.Deg2Rad);
 
             var taken = new List<Vector3>();
             int spawned = 0;
@@ -394,7 +394,7 @@ namespace BiomeGenerator
                 Heightmap.BiomeArea sArea;
                 Heightmap sHmap;
                 ZoneSystem.instance.GetGroundData(ref pos, out normal, out sBiome, out sArea, out sHmap);
-                if (normal.y < counterCos) continue;
+                if (normal.y < slopeCos) continue;
                 if (ZoneSystem.instance.IsBlocked(pos)) continue;
 
                 var players = Player.GetAllPlayers();

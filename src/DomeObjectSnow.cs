@@ -62,7 +62,7 @@ internal sealed class DomeObjectSnow : MonoBehaviour
             if (mode != 0) Restore();
             return;
         }
-        bool newMode = mode != value;
+        bool modeChanged = mode != value;
         GetComponentsInChildren(true, rendererBuffer);
         foreach (Renderer renderer in rendererBuffer)
         {
@@ -74,10 +74,10 @@ internal sealed class DomeObjectSnow : MonoBehaviour
                 Renderers[renderer] = record;
                 record.Apply(value > 0);
             }
-            else if (newMode) record.Apply(value > 0);
+            else if (modeChanged) record.Apply(value > 0);
         }
         mode = value;
-        if (!newMode) return;
+        if (!modeChanged) return;
         GetComponentsInChildren(true, pieces);
         foreach (WearNTear piece in pieces) SuppressLayer(piece, false);
     }
@@ -164,11 +164,11 @@ internal sealed class DomeObjectSnow : MonoBehaviour
         }
         else net = obj.GetComponentInParent<ZNetView>();
         ZDO z = net ? net.GetZDO() : null;
-        bool oriented = z != null && z.GetLong(LocationKey, 0L) != 0L;
-        if (oriented && Character.InInterior(obj.transform.position)) return -1;
+        bool inDomeLocation = z != null && z.GetLong(LocationKey, 0L) != 0L;
+        if (inDomeLocation && Character.InInterior(obj.transform.position)) return -1;
         if (ShieldGeneratorBiomeChanger.TryOverrideBiome(obj.transform.position, out Heightmap.Biome live))
             return live == Heightmap.Biome.DeepNorth || live == Heightmap.Biome.Mountain ? 1 : -1;
-        if (!oriented)
+        if (!inDomeLocation)
             return 0;
         long key = z.GetLong(LocationKey, 0L);
         Heightmap.Biome selected = (Heightmap.Biome)z.GetInt(LocationBiome, 0);

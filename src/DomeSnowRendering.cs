@@ -218,7 +218,7 @@ namespace BiomeGenerator
             block.Clear();
             if (index < 0) renderer.GetPropertyBlock(block);
             else renderer.GetPropertyBlock(block, index);
-            bool logical = false;
+            bool changed = false;
             for (int i = 0; i < Names.Length; i++)
             {
                 string name = Names[i];
@@ -231,9 +231,9 @@ namespace BiomeGenerator
                 if (!properties.ContainsKey(key) || value != 0f) properties[key] = value;
                 if (value == 0f) continue;
                 if (integer) block.SetInteger(id, 0); else block.SetFloat(id, 0f);
-                logical = true;
+                changed = true;
             }
-            if (logical)
+            if (changed)
             {
                 if (index < 0) renderer.SetPropertyBlock(block);
                 else renderer.SetPropertyBlock(block, index);

@@ -105,22 +105,22 @@ namespace BiomeGenerator
             // compiler. The dome ZDO can be changed only by its local owner, so
             // these local textures cannot drag stale data back into the shield.
             State state = Read(hm, tc);
-            Texture2D temporary = hm.GetPaintMask();
-            Color[] pixels = temporary.GetPixels();
+            Texture2D paintMask = hm.GetPaintMask();
+            Color[] pixels = paintMask.GetPixels();
             bool changed = false;
             for (int i = 0; i < pixels.Length; i++)
             {
                 if (!state.Modified[i]) continue;
-                Vector3 point = hm.VertexMaskToWorld(i % temporary.width, i / temporary.width);
-                point.y += hm.GetHeight(i % temporary.width, i / temporary.width);
+                Vector3 point = hm.VertexMaskToWorld(i % paintMask.width, i / paintMask.width);
+                point.y += hm.GetHeight(i % paintMask.width, i / paintMask.width);
                 if (!NativeDeepNorthSnow.IsLocalSnow(point)) continue;
                 pixels[i].g = state.Green[i];
                 changed = true;
             }
             if (changed)
             {
-                temporary.SetPixels(pixels);
-                temporary.Apply();
+                paintMask.SetPixels(pixels);
+                paintMask.Apply();
             }
         }
 

@@ -71,16 +71,16 @@ namespace BiomeGenerator
                     Vector3 p = hm.VertexMaskToWorld(x, y);
                     p.y += hm.GetHeight(x, y);
 
-                    Heightmap.Biome dome;
+                    Heightmap.Biome domeBiome;
                     float blend;
-                    if (!ShieldGeneratorBiomeChanger.TryOverrideBiome(p, out dome, out blend)) continue;
-                    if (dome == Heightmap.Biome.DeepNorth && !BiomeSnowdrifts.Enabled) continue;
+                    if (!ShieldGeneratorBiomeChanger.TryOverrideBiome(p, out domeBiome, out blend)) continue;
+                    if (domeBiome == Heightmap.Biome.DeepNorth && !BiomeSnowdrifts.Enabled) continue;
 
                     int i = y * mask.width + x;
-                    if (!s.Ready[i] || s.Biomes[i] != dome)
+                    if (!s.Ready[i] || s.Biomes[i] != domeBiome)
                     {
-                        WorldGenerator.instance.GetBiomeHeight(dome, p.x, p.z, out s.Colors[i], false, true);
-                        s.Ready[i] = true; s.Biomes[i] = dome;
+                        WorldGenerator.instance.GetBiomeHeight(domeBiome, p.x, p.z, out s.Colors[i], false, true);
+                        s.Ready[i] = true; s.Biomes[i] = domeBiome;
                     }
                     pix[i] = Color.Lerp(pix[i], s.Colors[i], blend);
                     changed = true;
