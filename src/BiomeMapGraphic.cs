@@ -179,9 +179,9 @@ namespace BiomeGenerator
                 }
                 else
                 {
-                    Color doom = new Color(0.55f, 0.60f, 0.66f, 1f);
-                    AddBand(vh, c, baseR * 0.60f, 0f, baseR * 0.90f, 0.35f, doom, baseR);
-                    AddBand(vh, c, baseR * 0.90f, 0.35f, baseR * 1.12f, 0f, doom, baseR);
+                    Color inactiveCol = new Color(0.55f, 0.60f, 0.66f, 1f);
+                    AddBand(vh, c, baseR * 0.60f, 0f, baseR * 0.90f, 0.35f, inactiveCol, baseR);
+                    AddBand(vh, c, baseR * 0.90f, 0.35f, baseR * 1.12f, 0f, inactiveCol, baseR);
                 }
             }
         }
@@ -201,9 +201,9 @@ namespace BiomeGenerator
             int half = mm.m_textureSize / 2;
             float wuNorm = (world.x / mm.m_pixelSize + half) / mm.m_textureSize;
             float wvNorm = (world.z / mm.m_pixelSize + half) / mm.m_textureSize;
-            float tLocal = (wuNorm - uvRect.xMin) / uvRect.width;
+            float uLocal = (wuNorm - uvRect.xMin) / uvRect.width;
             float vLocal = (wvNorm - uvRect.yMin) / uvRect.height;
-            return new Vector2(rect.xMin + tLocal * rect.width, rect.yMin + vLocal * rect.height);
+            return new Vector2(rect.xMin + uLocal * rect.width, rect.yMin + vLocal * rect.height);
         }
 
         /// <summary>Vertex-coloured ring strip from inner to outer radius.</summary>

@@ -204,21 +204,21 @@ internal static class DomeLocations {
             if (!DomePlacementGeometry.Fits(bounds, point, rotation, 1f, dome.DomeCenter, dome.DomeTargetRadius - 0.5f, false)) continue;
             Bounds reservation = DomeLandscape.TransformBounds(bounds, Matrix4x4.TRS(point, rotation, Vector3.one));
             if (reservation.SqrDistance(dome.transform.position) < 16f) continue;
-            bool clearOfSites = true;
+            bool areaClear = true;
             foreach (DomeLocationArchive.Site placed in work.Data.Sites) {
                 if (Vector2.Distance(new Vector2(point.x, point.z), new Vector2(placed.X, placed.Z)) < footprint + placed.Radius + 3f) {
-                    clearOfSites = false;
+                    areaClear = false;
                     break;
                 }
             }
-            if (!clearOfSites) continue;
+            if (!areaClear) continue;
             foreach (Player player in Player.GetAllPlayers()) {
                 if (player != null && reservation.SqrDistance(player.transform.position) < 9f) {
-                    clearOfSites = false;
+                    areaClear = false;
                     break;
                 }
             }
-            if (!clearOfSites) continue;
+            if (!areaClear) continue;
             int count = Physics.OverlapBoxNonAlloc(reservation.center, reservation.extents + Vector3.one, Obstacles, Quaternion.identity, PieceMask);
             while (count == Obstacles.Length && Obstacles.Length < 8192) {
                 Obstacles = new Collider[Obstacles.Length * 2];
@@ -226,11 +226,11 @@ internal static class DomeLocations {
             }
             for (int i = 0; i < count; i++) {
                 if (Obstacles[i] != null && !Obstacles[i].isTrigger && Obstacles[i].GetComponentInParent<Heightmap>() == null && !BiomeVegetation.IsReplaceableGenerated(Obstacles[i].GetComponentInParent<ZNetView>(), dome.DomeKey)) {
-                    clearOfSites = false;
+                    areaClear = false;
                     break;
                 }
             }
-            if (!clearOfSites || count == Obstacles.Length || !BiomeVegetation.ClearGeneratedArea(dome, reservation)) continue;
+            if (!areaClear || count == Obstacles.Length || !BiomeVegetation.ClearGeneratedArea(dome, reservation)) continue;
             DomeLocationArchive.Site site = new() { Name = location.m_prefab.Name, X = point.x, Y = point.y, Z = point.z, Radius = footprint, Interior = interior };
             work.Data.Sites.Add(site);
             work.Reservations.Add(reservation);
@@ -288,17 +288,17 @@ internal static class DomeLocations {
     private static void SpawnNative(Work work, ZoneSystem.ZoneLocation location, Vector3 point, Quaternion rotation) {
         DomeLocationContext previous = DomeLocationContext.Current;
         DomeLocationContext context = new() { Dome = work.Dome, Biome = work.Dome.SelectedBiome, Capture = id => work.Data.Entities.Add(new DomeLocationArchive.Entity { User = id.UserID, Id = id.ID }) };
-        GameObject instance = location.m_prefab.Asset;
-        Location definition = instance.GetComponent<Location>();
-        Vector3 position = instance.transform.position;
+        GameObject prefab = location.m_prefab.Asset;
+        Location definition = prefab.GetComponent<Location>();
+        Vector3 position = prefab.transform.position;
         Heightmap.Biome biome = definition.m_biome;
-        Quaternion rot = instance.transform.rotation;
+        Quaternion rot = prefab.transform.rotation;
         Transform interior = definition.m_interiorTransform;
         Transform generator = definition.m_generator != null ? definition.m_generator.transform : null;
         Vector3 interiorPosition = interior != null ? interior.localPosition : Vector3.zero;
         Quaternion interiorRotation = interior != null ? interior.localRotation : Quaternion.identity;
         Vector3 generatorPosition = generator != null ? generator.localPosition : Vector3.zero;
-        ZNetView[] views = instance.GetComponentsInChildren<ZNetView>(true);
+        ZNetView[] views = prefab.GetComponentsInChildren<ZNetView>(true);
         bool[] active = new bool[views.Length];
         for (int i = 0; i < views.Length; i++) active[i] = views[i].gameObject.activeSelf;
         bool wear = WearNTear.m_randomInitialDamage;
@@ -309,10 +309,10 @@ internal static class DomeLocations {
             Spawn(ZoneSystem.instance, location, work.Random.Next(), point, rotation, ZoneSystem.SpawnMode.Full, new List<GameObject>(), false);
         } finally {
             try {
-                foreach (RandomSpawn random in instance.GetComponentsInChildren<RandomSpawn>(true)) random.Reset();
-                foreach (RandomObject random in instance.GetComponentsInChildren<RandomObject>(true)) random.Reset();
+                foreach (RandomSpawn random in prefab.GetComponentsInChildren<RandomSpawn>(true)) random.Reset();
+                foreach (RandomObject random in prefab.GetComponentsInChildren<RandomObject>(true)) random.Reset();
                 for (int i = 0; i < views.Length; i++) views[i].gameObject.SetActive(active[i]);
-                instance.transform.SetPositionAndRotation(position, rot);
+                prefab.transform.SetPositionAndRotation(position, rot);
                 if (interior != null) { interior.localPosition = interiorPosition; interior.localRotation = interiorRotation; }
                 if (generator != null) generator.localPosition = generatorPosition;
             } finally {

@@ -10,15 +10,15 @@ internal static class DomeMistControl
 
     internal static bool Inside(Vector3 p, float margin = 0f)
     {
-        foreach (ShieldGeneratorBiomeChanger b in ShieldGeneratorBiomeChanger.All)
+        foreach (ShieldGeneratorBiomeChanger dome in ShieldGeneratorBiomeChanger.All)
         {
-            if (b == null || !b.DomeActive || b.SelectedBiome != Heightmap.Biome.Mistlands) continue;
-            float radius = b.DomeRadius + margin;
+            if (dome == null || !dome.DomeActive || dome.SelectedBiome != Heightmap.Biome.Mistlands) continue;
+            float radius = dome.DomeRadius + margin;
             if (radius <= 0) continue;
-            float dx = p.x - b.DomeCenter.x;
-            float dz = p.z - b.DomeCenter.z;
+            float dx = p.x - dome.DomeCenter.x;
+            float dz = p.z - dome.DomeCenter.z;
             if (dx * dx + dz * dz < radius * radius
-                && p.y < b.DomeCenter.y + radius)
+                && p.y < dome.DomeCenter.y + radius)
                 return true;
         }
         return false;

@@ -28,11 +28,11 @@ namespace BiomeGenerator
 
                 point.y = bounds.center.y;
 
-                bool released = zdo.GetLong("biomegen_nature_dome",
+                bool owned = zdo.GetLong("biomegen_nature_dome",
                     zdo.GetInt("biomegen_veg", 0) == 1 ? zdo.GetLong("biomegen_dome", 0L) : 0L) == key;
                 bool inside = bounds.Contains(point);
 
-                if (!inside && released && live != null) {
+                if (!inside && owned && live != null) {
                     foreach (Renderer renderer in live.GetComponentsInChildren<Renderer>(true)) {
                         if (renderer is ParticleSystemRenderer || !bounds.Intersects(renderer.bounds)) {
                             continue;
@@ -51,7 +51,7 @@ namespace BiomeGenerator
                     return false;
                 }
 
-                if (released) {
+                if (owned) {
                     marked.Add(zdo);
                 }
             }

@@ -32,15 +32,15 @@ internal static class GeneratorFragments
 
         wnt.m_fragmentRoots = panels.ToArray();
         wnt.m_autoCreateFragments = true;
-        var parts = new List<EffectList.EffectData>();
+        var keptEffects = new List<EffectList.EffectData>();
         foreach (EffectList.EffectData effect in wnt.m_destroyedEffect.m_effectPrefabs)
         {
             string name = effect.m_prefab != null ? effect.m_prefab.name : "";
             if (name.IndexOf("shieldgenerator", StringComparison.OrdinalIgnoreCase) < 0 ||
                 name.StartsWith("sfx", StringComparison.OrdinalIgnoreCase))
-                parts.Add(effect);
+                keptEffects.Add(effect);
         }
-        wnt.m_destroyedEffect = new EffectList { m_effectPrefabs = parts.ToArray() };
+        wnt.m_destroyedEffect = new EffectList { m_effectPrefabs = keptEffects.ToArray() };
         Plugin.Log?.LogInfo(Loc.Text("bg_msg_068") + panels.Count + Loc.Text("bg_msg_069"));
     }
 }

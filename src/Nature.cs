@@ -50,7 +50,7 @@ internal static class DomeCreatureCleanup
 
         List<ZDO> sector = new();
         ZDOMan.instance.FindSectorObjects(ZoneSystem.GetZone(dome.DomeCenter), new SimulationDistance(Mathf.CeilToInt(dome.EffectiveRadius / 64f) + 1, 0), sector);
-        int changed = 0;
+        int removed = 0;
 
         foreach (ZDO zdo in sector)
         {
@@ -77,17 +77,17 @@ internal static class DomeCreatureCleanup
             if (instance != null)
             {
                 ZNetScene.instance.Destroy(instance);
-                changed++;
+                removed++;
             }
             else
             {
                 ZDOMan.instance.DestroyZDO(zdo);
-                changed++;
+                removed++;
             }
         }
 
-        if (changed > 0)
-            Plugin.Log?.LogInfo(Loc.Format("bg_msg_034", changed));
+        if (removed > 0)
+            Plugin.Log?.LogInfo(Loc.Format("bg_msg_034", removed));
     }
 }
 
@@ -355,10 +355,10 @@ internal sealed class DomeInteriorEnvironment : MonoBehaviour
                 continue;
             }
 
-            Vector3 parent = zone.transform.lossyScale;
+            Vector3 worldScale = zone.transform.lossyScale;
             Vector3 scale = zone.transform.localScale;
-            scale.x *= Mathf.Max(64, combined.size.x + 16) / Mathf.Max(.001f, Mathf.Abs(parent.x));
-            scale.z *= Mathf.Max(64, combined.size.z + 16) / Mathf.Max(.001f, Mathf.Abs(parent.z));
+            scale.x *= Mathf.Max(64, combined.size.x + 16) / Mathf.Max(.001f, Mathf.Abs(worldScale.x));
+            scale.z *= Mathf.Max(64, combined.size.z + 16) / Mathf.Max(.001f, Mathf.Abs(worldScale.z));
             zone.transform.localScale = scale;
             Vector3 position = zone.transform.position;
             position.x = combined.center.x;

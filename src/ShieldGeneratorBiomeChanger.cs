@@ -427,7 +427,7 @@ namespace BiomeGenerator
             BiomeSnowdrifts.UpdatePending();
 
             // Snow build-up on pieces inside north domes, once per second.
-            if (Time.time >= s_nextSnow) { s_nextSnow = Time.time + 1.0f; SnowManager(); }
+            if (Time.time >= s_nextSnow) { s_nextSnow = Time.time + 1.0f; BuildUpDomeSnow(); }
 
             if (s_pending.Count == 0) return;
 
@@ -488,7 +488,7 @@ namespace BiomeGenerator
         }
 
         // Server only: builds up snow on pieces inside active north domes.
-        private static void SnowManager()
+        private static void BuildUpDomeSnow()
         {
             if (ZNet.instance == null || !ZNet.instance.IsServer()) return;
             List<WearNTear> pieces = WearNTear.GetAllInstances();

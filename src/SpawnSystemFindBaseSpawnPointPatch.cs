@@ -46,8 +46,8 @@ namespace BiomeGenerator
                     float innerR = Mathf.Max(2f, gen.DomeRadius - 2f);
                     for (int attempt = 0; attempt < attempts; attempt++)
                     {
-                        Vector2 r2 = UnityEngine.Random.insideUnitCircle * innerR;
-                        var candidatePoint = new Vector3(gen.DomeCenter.x + r2.x, 0f, gen.DomeCenter.z + r2.y);
+                        Vector2 offset = UnityEngine.Random.insideUnitCircle * innerR;
+                        var candidatePoint = new Vector3(gen.DomeCenter.x + offset.x, 0f, gen.DomeCenter.z + offset.y);
                         if (!InsideZone(__instance, candidatePoint, 0f)) continue;
                         if (!DomeSpawnRules.Validate(spawn, ref candidatePoint)) continue;
 
